@@ -52,7 +52,7 @@ public static class SelriToM6EngineAudioDynamics
 
     public static void Shutdown()
     {
-        try { if (harmony != null) harmony.UnpatchSelf(); } catch (Exception) { }
+        try { if (harmony != null) harmony.UnpatchAll(HarmonyId); } catch (Exception) { }
         harmony = null;
     }
 

@@ -75,7 +75,7 @@ public static class DaltaVan
             Debug.LogWarning("[SelriTo] M6 speed-sensitive steering disabled: " + e.Message);
             // Any patch that was applied before the failure is removed, so a half-applied rewrite
             // never stays active.
-            try { harmony?.UnpatchSelf(); } catch (Exception) { }
+            try { harmony?.UnpatchAll(HarmonyId); } catch (Exception) { }
             harmony = null;
         }
     }
