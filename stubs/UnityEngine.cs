@@ -9,6 +9,11 @@ namespace UnityEngine
     public class Object
     {
         public virtual string name { get; set; }
+
+        // The stand-in holds no engine memory behind an object, so there is nothing to free.
+        public static void Destroy(Object obj)
+        {
+        }
     }
 
     public class GameObject : Object

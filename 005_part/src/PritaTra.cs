@@ -186,6 +186,14 @@ public static partial class PritaTra
 		}
 		for (int index = 0; index < Dead.Count; index++)
 		{
+			// The set's material copies are its own, so they are destroyed with it.
+			foreach (List<Material> materials in Sets[Dead[index]].Tiers.Values)
+			{
+				foreach (Material material in materials)
+				{
+					UnityEngine.Object.Destroy(material);
+				}
+			}
 			Sets.Remove(Dead[index]);
 		}
 	}
