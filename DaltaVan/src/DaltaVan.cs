@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
-// SelriTo Mod (Milestone M6)
+// SelriTo M6 speed-sensitive steering
 // Holds the vehicle's wheel angle off the stock curve at speed.
 // EntityVehicle.PhysicsFixedUpdate reads Vehicle.SteerRate and
 // Vehicle.SteerAngleMax.
