@@ -72,8 +72,8 @@ public static class TalbeRix {
 			}
 			try {
 				Material mat = __instance.mainEmissiveMat;
-				// StartsWith rather than equality, since Unity appends suffixes such as "
-				// (Instance)" to copied material names.
+				// StartsWith rather than equality, since Unity appends suffixes such as
+				// " (Instance)" to copied material names.
 				if (mat == null || !mat.name.StartsWith(PaintMaterial, StringComparison.Ordinal)) {
 					return;
 				}
@@ -115,8 +115,7 @@ public static class TalbeRix {
 						// Renderers with several materials are skipped, so only whole caliper
 						// meshes are tinted.
 						if (shared == null || renderer.sharedMaterials.Length != 1) continue;
-						string materialName = shared.name;
-						if (!materialName.StartsWith(CaliperMaterial, StringComparison.Ordinal)) continue;
+						if (!shared.name.StartsWith(CaliperMaterial, StringComparison.Ordinal)) continue;
 						ApplyCaliperTint(renderer, caliperPropText);
 						calipers++;
 					}
