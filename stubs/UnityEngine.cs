@@ -330,3 +330,17 @@ namespace UnityEngine
         public static float time;
     }
 }
+
+namespace UnityEngine.Rendering
+{
+    public enum BlendMode
+    {
+        One = 1,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum RenderQueue
+    {
+        Transparent = 3000
+    }
+}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.Rendering;
 
 /// <summary>
 /// Drives the M6 tail, brake, reverse, DRL and projector lamp materials and
@@ -280,13 +281,13 @@ public static partial class PritaTra
 		// lamp underneath show through.
 		mat.SetFloat("_Mode", 3f);
 		mat.SetOverrideTag("RenderType", "Transparent");
-		mat.SetInt("_SrcBlend", 1);
-		mat.SetInt("_DstBlend", 10);
+		mat.SetInt("_SrcBlend", (int)BlendMode.One);
+		mat.SetInt("_DstBlend", (int)BlendMode.OneMinusSrcAlpha);
 		mat.SetInt("_ZWrite", 0);
 		mat.DisableKeyword("_ALPHATEST_ON");
 		mat.DisableKeyword("_ALPHABLEND_ON");
 		mat.EnableKeyword("_ALPHAPREMULTIPLY_ON");
-		mat.renderQueue = 3000;
+		mat.renderQueue = (int)RenderQueue.Transparent;
 		mat.SetColor("_Color", new Color(0.55f, 0.02f, 0.02f, 0.62f));
 		mat.SetFloat("_Glossiness", 0.92f);
 	}
